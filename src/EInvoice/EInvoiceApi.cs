@@ -17,7 +17,7 @@ namespace eInvoice
         /// <summary>
         /// Defines the URL of the root of the service interface.
         /// </summary>
-        private const string baseUrl = "https://api.myinvois.hasil.gov.my";
+        private static readonly string baseUrl = Environment.GetEnvironmentVariable("EINVOICE_BASE_URL") ?? "https://api.myinvois.hasil.gov.my";
 
         /// <summary>
         /// This method validates the TIN value and name of the recipient. The TIN validation will be conducted integration
