@@ -69,7 +69,7 @@ namespace eInvoice
             }
             catch (WebException ex)
             {
-                HttpWebResponse r = (HttpWebResponse)ex.Response;
+                using HttpWebResponse r = (HttpWebResponse)ex.Response;
                 if (r != null)
                 {
                     if (r.StatusCode == HttpStatusCode.BadRequest)
@@ -134,7 +134,7 @@ namespace eInvoice
             }
             catch (WebException ex)
             {
-                HttpWebResponse r = (HttpWebResponse)ex.Response;
+                using HttpWebResponse r = (HttpWebResponse)ex.Response;
                 if (r != null)
                 {
                     if (r.StatusCode == HttpStatusCode.BadRequest)
@@ -217,7 +217,7 @@ namespace eInvoice
             }
             catch (WebException ex)
             {
-                HttpWebResponse r = (HttpWebResponse)ex.Response;
+                using HttpWebResponse r = (HttpWebResponse)ex.Response;
                 if (r != null)
                 {
                     if (r.StatusCode == HttpStatusCode.BadRequest)
@@ -280,7 +280,7 @@ namespace eInvoice
             }
             catch (WebException ex)
             {
-                HttpWebResponse r = (HttpWebResponse)ex.Response;
+                using HttpWebResponse r = (HttpWebResponse)ex.Response;
                 if (r != null)
                 {
                     if (r.StatusCode == HttpStatusCode.BadRequest)
@@ -359,7 +359,7 @@ namespace eInvoice
             }
             catch (WebException ex)
             {
-                HttpWebResponse r = (HttpWebResponse)ex.Response;
+                using HttpWebResponse r = (HttpWebResponse)ex.Response;
                 if (r != null)
                 {
                     if (r.StatusCode == HttpStatusCode.BadRequest)
@@ -451,7 +451,7 @@ namespace eInvoice
             }
             catch (WebException ex)
             {
-                HttpWebResponse r = (HttpWebResponse)ex.Response;
+                using HttpWebResponse r = (HttpWebResponse)ex.Response;
                 if (r != null)
                 {
                     if (r.StatusCode == HttpStatusCode.BadRequest)
@@ -545,7 +545,7 @@ namespace eInvoice
             }
             catch (WebException ex)
             {
-                HttpWebResponse r = (HttpWebResponse)ex.Response;
+                using HttpWebResponse r = (HttpWebResponse)ex.Response;
                 if (r != null)
                 {
                     if (r.StatusCode == HttpStatusCode.BadRequest)

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.Text;
 using Xunit;
 
@@ -45,6 +47,16 @@ namespace eInvoice.Tests
         {
             Assert.Equal("No TIN is found", Assert.Throws<Exception>(() => EInvoiceApi.SearchTaxpayerTin(Authorization, "BRN", "000000000000")).Message);
             Assert.Equal("Error in parameters", Assert.Throws<Exception>(() => EInvoiceApi.SearchTaxpayerTin(Authorization, "SSM", "201901000005")).Message);
+
+            // a failed call gives its connection back
+            var port = new Uri(Environment.GetEnvironmentVariable("EINVOICE_BASE_URL")).Port;
+            Func<int> open = () => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == port && c.State == TcpState.Established);
+            var before = open();
+            for (var i = 0; i < 10; i++)
+            {
+                Assert.Throws<Exception>(() => EInvoiceApi.SearchTaxpayerTin(Authorization, "BRN", "000000000000"));
+            }
+            Assert.True(open() <= before + 1);
         }
 
         [Fact]
