@@ -59,8 +59,8 @@ namespace eInvoice
                         using (StreamReader rdr = new StreamReader(stream))
                         using (JsonTextReader jr = new JsonTextReader(rdr))
                         {
-                            dynamic eInvoiceTypes = JObject.Load(jr);
-                            return new TaxpayerTin(eInvoiceTypes);
+                            dynamic taxpayerTin = JObject.Load(jr);
+                            return new TaxpayerTin(taxpayerTin);
                         }
                     }
 
@@ -191,8 +191,8 @@ namespace eInvoice
                     }
                 }
             });
-            var requestParams = Encoding.UTF8.GetBytes(content);
-            request.ContentLength = requestParams.Length;
+            var contentBytes = Encoding.UTF8.GetBytes(content);
+            request.ContentLength = contentBytes.Length;
             using (var writer = new StreamWriter(request.GetRequestStream()))
             {
                 writer.Write(content);
@@ -270,8 +270,8 @@ namespace eInvoice
                         using (StreamReader rdr = new StreamReader(stream))
                         using (JsonTextReader jr = new JsonTextReader(rdr))
                         {
-                            dynamic eInvoiceTypes = JObject.Load(jr);
-                            return new Document(eInvoiceTypes);
+                            dynamic document = JObject.Load(jr);
+                            return new Document(document);
                         }
                     }
 
@@ -349,8 +349,8 @@ namespace eInvoice
                         using (StreamReader rdr = new StreamReader(stream))
                         using (JsonTextReader jr = new JsonTextReader(rdr))
                         {
-                            dynamic eInvoiceTypes = JObject.Load(jr);
-                            return new DocumentDetails(eInvoiceTypes);
+                            dynamic documentDetails = JObject.Load(jr);
+                            return new DocumentDetails(documentDetails);
                         }
                     }
 
@@ -425,8 +425,8 @@ namespace eInvoice
                 Status = newStatus,
                 Reason = reason
             });
-            var requestParams = Encoding.UTF8.GetBytes(content);
-            request.ContentLength = requestParams.Length;
+            var contentBytes = Encoding.UTF8.GetBytes(content);
+            request.ContentLength = contentBytes.Length;
             using (var writer = new StreamWriter(request.GetRequestStream()))
             {
                 writer.Write(content);
@@ -535,8 +535,8 @@ namespace eInvoice
                         using (StreamReader rdr = new StreamReader(stream))
                         using (JsonTextReader jr = new JsonTextReader(rdr))
                         {
-                            dynamic eInvoiceTypes = JObject.Load(jr);
-                            return new TaxPayerInfo(eInvoiceTypes);
+                            dynamic taxPayerInfo = JObject.Load(jr);
+                            return new TaxPayerInfo(taxPayerInfo);
                         }
                     }
 
