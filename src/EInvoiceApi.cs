@@ -232,7 +232,7 @@ namespace eInvoice
                     {
                         throw new Exception("Incorrect submitter");
                     }
-                    else if (r.StatusCode == (HttpStatusCode)422)
+                    else if (r.StatusCode == HttpStatusCode.UnprocessableEntity)
                     {
                         throw new Exception("Duplicate submission");
                     }
@@ -299,7 +299,7 @@ namespace eInvoice
                     {
                         throw new Exception("The combination of TIN and ID is not found");
                     }
-                    else if (r.StatusCode == (HttpStatusCode)429)
+                    else if (r.StatusCode == HttpStatusCode.TooManyRequests)
                     {
                         throw new Exception("Too many requests");
                     }
@@ -378,7 +378,7 @@ namespace eInvoice
                     {
                         throw new Exception("The combination of TIN and ID is not found");
                     }
-                    else if (r.StatusCode == (HttpStatusCode)429)
+                    else if (r.StatusCode == HttpStatusCode.TooManyRequests)
                     {
                         throw new Exception("Too many requests");
                     }
@@ -484,7 +484,7 @@ namespace eInvoice
                     {
                         throw new Exception("The combination of TIN and ID is not found");
                     }
-                    else if (r.StatusCode == (HttpStatusCode)429)
+                    else if (r.StatusCode == HttpStatusCode.TooManyRequests)
                     {
                         throw new Exception("Too many requests");
                     }
@@ -564,7 +564,7 @@ namespace eInvoice
                     {
                         throw new Exception("QR Code Not Found");
                     }
-                    else if (r.StatusCode == (HttpStatusCode)429)
+                    else if (r.StatusCode == HttpStatusCode.TooManyRequests)
                     {
                         throw new Exception("Too many requests");
                     }
