@@ -8,29 +8,29 @@ namespace eInvoice
         internal Document(JObject result)
         {
             dynamic data = result;
-            this.Uuid = (string)data.uuid;
-            this.SubmissionUid = (string)data.submissionUid;
-            this.LongID = (string)data.longID;
-            this.InternalId = (string)data.internalId;
-            this.TypeName = (string)data.typeName;
-            this.TypeVersionName = (string)data.typeVersionName;
-            this.IssuerTin = (string)data.issuerTin;
-            this.IssuerName = (string)data.issuerName;
-            this.ReceiverId = (string)data.receiverId;
-            this.ReceiverName = (string)data.receiverName;
-            this.DateTimeReceived = (DateTime)data.dateTimeReceived;
-            this.DateTimeValidated = (DateTime?)data.dateTimeValidated;
-            this.Status = (string)data.status;
-            this.DocumentStatusReason = (string)data.documentStatusReason;
-            this.CancelDateTime = (DateTime?)data.cancelDateTime;
-            this.RejectRequestDateTime = (DateTime?)data.rejectRequestDateTime;
-            this.DocumentContent = (string)data.document;
-            this.CreatedByUserId = (string)data.createdByUserId;
-            this.DateTimeIssued = (DateTime)data.dateTimeIssued;
-            this.TotalExcludingTax = (decimal)data.totalExcludingTax;
-            this.TotalDiscount = (decimal)data.totalDiscount;
-            this.TotalNetAmount = (decimal)data.totalNetAmount;
-            this.TotalPayableAmount = (decimal)data.totalPayableAmount;
+            this.Uuid = data.uuid;
+            this.SubmissionUid = data.submissionUid;
+            this.LongID = data.longID;
+            this.InternalId = data.internalId;
+            this.TypeName = data.typeName;
+            this.TypeVersionName = data.typeVersionName;
+            this.IssuerTin = data.issuerTin;
+            this.IssuerName = data.issuerName;
+            this.ReceiverId = data.receiverId;
+            this.ReceiverName = data.receiverName;
+            this.DateTimeReceived = data.dateTimeReceived;
+            this.DateTimeValidated = data.dateTimeValidated;
+            this.Status = data.status;
+            this.DocumentStatusReason = data.documentStatusReason;
+            this.CancelDateTime = data.cancelDateTime;
+            this.RejectRequestDateTime = data.rejectRequestDateTime;
+            this.DocumentContent = data.document;
+            this.CreatedByUserId = data.createdByUserId;
+            this.DateTimeIssued = data.dateTimeIssued;
+            this.TotalExcludingTax = data.totalExcludingTax;
+            this.TotalDiscount = data.totalDiscount;
+            this.TotalNetAmount = data.totalNetAmount;
+            this.TotalPayableAmount = data.totalPayableAmount;
         }
 
         public string Uuid { get; private set; }
