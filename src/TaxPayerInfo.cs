@@ -1,6 +1,4 @@
-using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json.Linq;
-using System.Runtime.CompilerServices;
 
 namespace eInvoice
 {
